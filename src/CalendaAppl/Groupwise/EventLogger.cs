@@ -1,0 +1,4 @@
+namespace CalendaAppl.Groupwise
+{
+    public delegate void EventLogger(string v, int i);
+}

@@ -1,0 +1,7 @@
+namespace Google.Accounts 
+{    
+    public enum ClientLoginErrorCode {BadAuthentication, NotVerified, TermsNotAgreed, CaptchaRequired,
+                                      Unknown, AccountDeleted,AccountDisabled,ServiceUnavailable};
+
+
+}
