@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using Google.Accounts;
 using Google.GData.Calendar;
 using Google.GData.Client;
@@ -18,7 +19,7 @@ namespace CalendaAppl.Google
         private String _pwd = "";
         private String _usr = "";
         private String _calendarName = "";         
-        private static Uri postUri = new Uri("http://www.google.com/calendar/feeds/default/owncalendars/full");
+        private static Uri postUri = new Uri(ConfigurationManager.AppSettings["GoogleCalendarFeeds"] + "/default/owncalendars/full");
         public EventLogger _evLog ;
         private const string CALENDA_NAME = "Groupwise Calendar";
         private const string CALENDA_OWNER_FULL = "http://www.google.com/calendar/feeds/default/owncalendars/full";
@@ -358,7 +359,7 @@ namespace CalendaAppl.Google
             string title = cal.Title.Text;            
             string url = cal.EditUri.Content;            
             string calID = url.Substring(url.LastIndexOf('/'));            
-            Uri post_uri = new Uri("http://www.google.com/calendar/feeds"+calID+"/private/full");
+            Uri post_uri = new Uri(ConfigurationManager.AppSettings["GoogleCalendarFeeds"]+calID+"/private/full");
 
             insertCalendarEntriesBatchUpdate(lst,post_uri);
         }

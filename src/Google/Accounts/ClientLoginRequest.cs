@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Web.Services.Protocols;
@@ -38,7 +39,7 @@ namespace Google.Accounts
             Service = DefaultService;
             AccountType = DefaultAccountType;
             Source = DefaultSource;
-            Url = "https://www.google.com/accounts/ClientLogin";
+            Url = ConfigurationManager.AppSettings["GoogleClientLogin"];
             // Set the timeout to 15 seconds.
             Timeout = (int) new TimeSpan(0, 0, 15).TotalMilliseconds;
         }
