@@ -14,8 +14,8 @@ using Xunit;
 namespace GW2Google.Tests
 {
     /// <summary>
-    /// A stand-in Google server on the port that App.config names, a GroupWise post office and a
-    /// config.xml in a fresh working directory.
+    /// A stand-in Google server on the port that App.config names and a fresh working directory for
+    /// the post office and config.xml, without the registry key.
     /// </summary>
     internal class SyncFixture : IDisposable
     {
@@ -24,7 +24,7 @@ namespace GW2Google.Tests
         public readonly Server Google = new Server(new Uri(ConfigurationManager.AppSettings["GoogleCalendarFeeds"]).Port, new[] { "hans@gmail.com:geheim" });
         public readonly string Dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         private readonly string _oldDir = Directory.GetCurrentDirectory();
-        private readonly TextWriter _oldOut = Console.Out;
+        private readonly TextReader _oldIn = Console.In;
 
         public SyncFixture()
         {
@@ -55,13 +55,25 @@ namespace GW2Google.Tests
                 .Save(Path.Combine(Dir, "po.xml"));
         }
 
-        public string RunJob()
+        public static string Output(Action action)
         {
+            TextWriter oldOut = Console.Out;
             StringWriter output = new StringWriter();
             Console.SetOut(output);
-            Program.runJob(true);
-            Console.SetOut(_oldOut);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(oldOut);
+            }
             return output.ToString();
+        }
+
+        public string RunJob()
+        {
+            return Output(() => Program.runJob(true));
         }
 
         /// <summary>
@@ -76,7 +88,8 @@ namespace GW2Google.Tests
 
         public void Dispose()
         {
-            Console.SetOut(_oldOut);
+            Console.SetIn(_oldIn);
+            new User().deleteRegistryKey();
             Directory.SetCurrentDirectory(_oldDir);
             Google.Stop();
             Directory.Delete(Dir, true);

@@ -73,6 +73,7 @@ namespace CalendaAppl.Exporter
 
         public static void Main(String[] args)
         {
+            setCulture();
             // "-install" (case-insensitive) asks for the account details before the service is
             // run.
             if (args.Length > 0 && args[0].Equals("-install", StringComparison.CurrentCultureIgnoreCase))
