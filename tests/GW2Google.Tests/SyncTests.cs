@@ -77,13 +77,13 @@ namespace GW2Google.Tests
         }
 
         /// <summary>
-        /// The events of the stand-in's calendar with that title, null while it has none.
+        /// The events of the stand-in's calendar with that title, none while there is no such calendar.
         /// </summary>
         public XElement[] Events(string calendar)
         {
             lock (Google)
                 return Google.Calendars.Where(c => (string)c.Entry.Element(Atom + "title") == calendar)
-                    .Select(c => c.Events.ToArray()).FirstOrDefault();
+                    .Select(c => c.Events.ToArray()).FirstOrDefault() ?? new XElement[0];
         }
 
         public void Dispose()
