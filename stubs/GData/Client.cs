@@ -155,11 +155,6 @@ namespace Google.GData.Client
             EditUri = edit == null ? null : new AtomUri(edit);
             foreach (XElement author in e.Elements(Ns.Atom + "author"))
                 Authors.Add(new AtomPerson(AtomPersonType.Author, (string)author.Element(Ns.Atom + "name")));
-            XElement batchId = e.Element(Ns.Batch + "id");
-            XElement operation = e.Element(Ns.Batch + "operation");
-            if (batchId != null && operation != null)
-                BatchData = new GDataBatchEntryData(batchId.Value,
-                    (GDataBatchOperationType)Enum.Parse(typeof(GDataBatchOperationType), (string)operation.Attribute("type")));
         }
     }
 
