@@ -181,7 +181,6 @@ namespace GoogleServer
                 answer = new XElement(Atom + "entry", new XElement(Atom + "id", id));
             }
             answer.SetElementValue(Batch + "id", (string)entry.Element(Batch + "id"));
-            answer.SetElementValue(Batch + "operation", null);
             answer.Add(new XElement(Batch + "operation", new XAttribute("type", operation)),
                        new XElement(Batch + "status", new XAttribute("code", status)));
             return answer;
