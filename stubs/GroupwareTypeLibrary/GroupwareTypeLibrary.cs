@@ -16,6 +16,8 @@ namespace GroupwareTypeLibrary
 {
     public class GWSession2Class
     {
+        internal bool _quit;
+
         /// <summary>
         /// Reads the post office anew at every login; an unknown user or a wrong password throws.
         /// </summary>
@@ -25,22 +27,38 @@ namespace GroupwareTypeLibrary
                 .FirstOrDefault(u => (string)u.Attribute("id") == user && (string)u.Attribute("password") == password);
             if (found == null)
                 throw new UnauthorizedAccessException("GroupWise login failed for user '" + user + "'.");
-            return new Account(found.Elements("message").Select(Message.FromXml).ToList());
+            return new Account(this, found.Elements("message").Select(Message.FromXml).ToList());
         }
 
+        /// <summary>
+        /// Ends the session; its accounts can't be read any more.
+        /// </summary>
         public void Quit()
         {
+            _quit = true;
         }
     }
 
     public class Account
     {
-        internal Account(List<Message> messages)
+        private readonly GWSession2Class _session;
+        private readonly Folder _calendar;
+
+        internal Account(GWSession2Class session, List<Message> messages)
         {
-            Calendar = new Folder(messages);
+            _session = session;
+            _calendar = new Folder(messages);
         }
 
-        public Folder Calendar { get; private set; }
+        public Folder Calendar
+        {
+            get
+            {
+                if (_session._quit)
+                    throw new InvalidOperationException("The GroupWise session has ended.");
+                return _calendar;
+            }
+        }
     }
 
     public class Folder

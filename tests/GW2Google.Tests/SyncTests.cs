@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using CalendaAppl.Exporter;
+using CalendaAppl.Groupwise;
 using CalendaAppl.UserInfo;
 using GoogleServer;
 using Xunit;
@@ -142,6 +143,19 @@ namespace GW2Google.Tests
 
             Assert.Contains("Google Login failed.", _f.RunJob());
             Assert.Empty(_f.Google.Calendars);
+        }
+
+        [Fact]
+        public void ClosingOneGroupwiseHelperLeavesTheSessionOfAnotherOpen()
+        {
+            _f.WritePostOffice(SyncFixture.Message("GW.MESSAGE.APPOINTMENT", "Teambesprechung", Tomorrow, false));
+            GroupwiseHelper running = new GroupwiseHelper();
+            GroupwiseHelper closed = new GroupwiseHelper();
+            running.login("hmuster", "hmuster@firma.at", "gwpass");
+            closed.login("hmuster", "hmuster@firma.at", "gwpass");
+            closed.close();
+
+            Assert.Single(running.getCalendarEntry());
         }
     }
 }

@@ -22,6 +22,7 @@ namespace CalendaAppl.Exporter
     {
         private const String GOOGLE_CAL_NAME = "Groupwise Kalender";
         static Thread _thread = null;
+        static volatile bool _paused = false;
         static ResourceManager rm;
 
         public Program()
@@ -54,6 +55,16 @@ namespace CalendaAppl.Exporter
                 _thread.Start();
                 _thread.IsBackground = true;
             }
+        }
+
+        protected override void OnPause()
+        {
+            _paused = true;
+        }
+
+        protected override void OnContinue()
+        {
+            _paused = false;
         }
 
         protected override void OnStop()
@@ -189,6 +200,8 @@ namespace CalendaAppl.Exporter
             evl.Attach(gh);
             while (true)
             {
+                // A paused service syncs again once it is continued.
+                while (_paused) Thread.Sleep(1000);
                 try
                 {
                     gwh.login(u.UsrGroupwise, u.EmailGroupwise, u.PwdGroupwise);

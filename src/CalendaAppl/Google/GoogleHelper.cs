@@ -60,7 +60,7 @@ namespace CalendaAppl.Google
             }catch (System.Exception e)
             {
                 OnLog("login failed.",1); 
-                OnLog(e.Message,4);
+                OnLog(e.Message,3);
             }
             return false;
         }
@@ -96,6 +96,8 @@ namespace CalendaAppl.Google
         {
             OnLog("removing calendar...",1);
             CalendarFeed feed = getOwnerCalendars();
+            if (feed == null)
+                return false;
 
             foreach (CalendarEntry entry in feed.Entries)
             {
@@ -122,6 +124,8 @@ namespace CalendaAppl.Google
         private CalendarEntry getCalendar(String calendar)
         {
             CalendarFeed feed = getOwnerCalendars();
+            if (feed == null)
+                throw new Exception("Google calendars could not be read.");
             foreach (CalendarEntry entry in feed.Entries)
             {
                 if ( entry.Title.Text.Equals(calendar) || entry.Authors[0].Name.StartsWith(calendar))
@@ -165,7 +169,7 @@ namespace CalendaAppl.Google
             }
             catch (System.Exception e)
             {
-                OnLog(e.Message,4);            
+                OnLog(e.Message,3);            
             }
             return null;
         }
@@ -344,6 +348,8 @@ namespace CalendaAppl.Google
             {               
                 cal = createNewCalendar(calendar);
                 cal = saveCalendar(cal);        
+                if (cal == null)
+                    throw new Exception("Google calendar could not be created.");
             }
             else
             {

@@ -13,10 +13,10 @@ namespace CalendaAppl.Groupwise
     {
         private EventLogger _evLogHandler;
         /// <summary>
-        /// This field is static, so all instances share one session object, and constructing
-        /// another helper replaces it for every instance.
+        /// Each instance holds its own session object, so closing one helper leaves the others
+        /// logged in.
         /// </summary>
-        private static GWSession2Class _gsc;
+        private GWSession2Class _gsc;
         private Account _account;
         private String _email = "";
         private String _pwd = "";
@@ -50,7 +50,7 @@ namespace CalendaAppl.Groupwise
             catch (Exception e)
             {
                 // No handler can be attached while the constructor runs, so this message reaches
-                // no listener and _gsc stays null.
+                // no listener and _gsc stays null; login creates the session again.
                 OnLog(e.Source + "\n" + e.Message, 3);            
             }
         }
@@ -80,6 +80,7 @@ namespace CalendaAppl.Groupwise
             {
                 // A login error is logged at level 3 and reported as false instead of being
                 // thrown.
+                if (_gsc == null) _gsc = new GWSession2Class();
                 _account = _gsc.Login(_usr, "", _pwd, null, null);
                 return true;
             }

@@ -244,7 +244,7 @@ namespace CalendaAppl.UserInfo
                 if (!existRegistryKey())
                     return false;
 
-                rk = Registry.CurrentUser.OpenSubKey("Software").OpenSubKey(CONFIG_REG);
+                rk = Registry.CurrentUser.OpenSubKey("Software\\" + CONFIG_REG);
 
                 this.CalGoogle = (String)rk.GetValue(FIELD_CALNAME, "");
                 
@@ -262,6 +262,10 @@ namespace CalendaAppl.UserInfo
             catch (System.Exception ex)
             {
             }
+            finally
+            {
+                if (rk != null) rk.Close();
+            }
 
             return false;
         }
@@ -277,9 +281,9 @@ namespace CalendaAppl.UserInfo
             try
             {              
                 if (!existRegistryKey())                    
-                    rk = Registry.CurrentUser.OpenSubKey("Software", true).CreateSubKey(CONFIG_REG, RegistryKeyPermissionCheck.ReadWriteSubTree);
+                    rk = Registry.CurrentUser.CreateSubKey("Software\\" + CONFIG_REG, RegistryKeyPermissionCheck.ReadWriteSubTree);
                 else
-                    rk = Registry.CurrentUser.OpenSubKey("Software").OpenSubKey(CONFIG_REG, RegistryKeyPermissionCheck.ReadWriteSubTree);
+                    rk = Registry.CurrentUser.OpenSubKey("Software\\" + CONFIG_REG, RegistryKeyPermissionCheck.ReadWriteSubTree);
                                 
                 rk.SetValue(FIELD_CALNAME, this.CalGoogle, RegistryValueKind.String);                
                 rk.SetValue("USRGOOGLE", this.UsrGoogle, RegistryValueKind.String);                
@@ -296,14 +300,19 @@ namespace CalendaAppl.UserInfo
             {
                 Console.WriteLine(e.Message);
             }            
+            finally
+            {
+                if (rk != null) rk.Close();
+            }
             return false;
         }
 
         public bool existRegistryKey()
         {
-            RegistryKey config = Registry.CurrentUser.OpenSubKey("Software").OpenSubKey(CONFIG_REG);
+            RegistryKey config = Registry.CurrentUser.OpenSubKey("Software\\" + CONFIG_REG);
             if (config == null)
                 return false;
+            config.Close();
             return true;
         }
 
@@ -320,6 +329,11 @@ namespace CalendaAppl.UserInfo
 
             }catch (System.Exception e)
             {
+                Console.WriteLine(e.Message);
+            }
+            finally
+            {
+                if (rk != null) rk.Close();
             }
         }       
     }
