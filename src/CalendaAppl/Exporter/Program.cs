@@ -22,7 +22,7 @@ namespace CalendaAppl.Exporter
     {
         private const String GOOGLE_CAL_NAME = "Groupwise Kalender";
         static Thread _thread = null;
-        static volatile bool _paused = false;
+        static ManualResetEvent _running = new ManualResetEvent(true);
         static ResourceManager rm;
 
         public Program()
@@ -59,12 +59,12 @@ namespace CalendaAppl.Exporter
 
         protected override void OnPause()
         {
-            _paused = true;
+            _running.Reset();
         }
 
         protected override void OnContinue()
         {
-            _paused = false;
+            _running.Set();
         }
 
         protected override void OnStop()
@@ -201,7 +201,7 @@ namespace CalendaAppl.Exporter
             while (true)
             {
                 // A paused service syncs again once it is continued.
-                while (_paused) Thread.Sleep(1000);
+                _running.WaitOne();
                 try
                 {
                     gwh.login(u.UsrGroupwise, u.EmailGroupwise, u.PwdGroupwise);
