@@ -88,13 +88,13 @@ namespace CalendaAppl.Events
                 GWH._evLog -= new CalendaAppl.Groupwise.EventLogger(ListenEvent);
         }
 
-        private void ListenEvent(String v, int i)
+        private void ListenEvent(String message, int level)
         {
             // A level of 0 or less prints nothing, and messages above 3 are never printed. With
             // level 1, only messages of level 1 or lower appear, so errors logged at 3 are hidden.
-            if (i > MAX_LOGLEVEL || _logLvl <= 0) return;
-            if (i <= _logLvl)
-                Console.WriteLine(v);
+            if (level > MAX_LOGLEVEL || _logLvl <= 0) return;
+            if (level <= _logLvl)
+                Console.WriteLine(message);
         }
     }
 }

@@ -9,7 +9,7 @@ using CalendaAppl.CalendarAppointment;
 
 namespace CalendaAppl.Google
 {
-    public delegate void EventLogger(string v, int i);
+    public delegate void EventLogger(string message, int level);
 
     class GoogleHelper
     {
@@ -25,10 +25,10 @@ namespace CalendaAppl.Google
         private const string CALENDA_OWNER_FULL = "http://www.google.com/calendar/feeds/default/owncalendars/full";
         private const int ITEMS_PER_PAGE = 100;
 
-        public void OnLog( String v, int i)
+        public void OnLog( String message, int level)
         {   
-            if( _evLog != null && v != null)
-                _evLog(v, i);
+            if( _evLog != null && message != null)
+                _evLog(message, level);
         }
         public bool login(String usr, String email, String pwd, String cal)
         {

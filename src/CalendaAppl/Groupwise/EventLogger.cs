@@ -1,4 +1,4 @@
 namespace CalendaAppl.Groupwise
 {
-    public delegate void EventLogger(string v, int i);
+    public delegate void EventLogger(string message, int level);
 }

@@ -55,10 +55,10 @@ namespace CalendaAppl.Groupwise
             }
         }
 
-        public void OnLog(String v, int i)
+        public void OnLog(String message, int level)
         {
             // Errors are reported at level 3, and each copied appointment subject at level 1.
-            if (_evLogHandler!=null && v!=null) _evLogHandler(v, i);
+            if (_evLogHandler!=null && message!=null) _evLogHandler(message, level);
         }
 
         /// <summary>
