@@ -165,7 +165,7 @@ namespace CalendaAppl.Google
         {
             try
             {                
-                return (CalendarEntry)_cs.Insert(postUri, calendar);
+                return _cs.Insert(postUri, calendar);
             }
             catch (System.Exception e)
             {
@@ -362,7 +362,6 @@ namespace CalendaAppl.Google
              * wird stattdessen im URL die Calendarkennung abgefragt, können die events angezeigt
              * werden.
              */
-            string title = cal.Title.Text;            
             string url = cal.EditUri.Content;            
             string calID = url.Substring(url.LastIndexOf('/'));            
             Uri post_uri = new Uri(ConfigurationManager.AppSettings["GoogleCalendarFeeds"]+calID+"/private/full");
