@@ -141,11 +141,11 @@ namespace CalendaAppl.UserInfo
                 }
                 return true;
             }
-            catch ( FileNotFoundException fnfe)
+            catch ( FileNotFoundException)
             {                
                  
             }
-            catch( System.Exception e)
+            catch( System.Exception)
             {                
             }
             return false;
@@ -157,7 +157,7 @@ namespace CalendaAppl.UserInfo
             
             try{
                 xd = new XmlDocument();
-			    xd.AppendChild(xd.CreateNode(System.Xml.XmlNodeType.Element, "", ""+XML_ROOT+"", "ns-"+XML_ROOT+""));
+			    xd.AppendChild(xd.CreateNode(System.Xml.XmlNodeType.Element, "", XML_ROOT, "ns-"+XML_ROOT));
 
                 // google
                 xd.DocumentElement.AppendChild(createNode(FIELD_CALNAME, this.CalGoogle, xd));
@@ -259,7 +259,7 @@ namespace CalendaAppl.UserInfo
                 return true;
 
             }
-            catch (System.Exception ex)
+            catch (System.Exception)
             {
             }
             finally
